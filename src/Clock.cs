@@ -163,6 +163,7 @@ namespace Clock
             // back to 208x208.
             GlassBlurScratchGraphics.DrawImage(GlassBlur, GlassScratchArea);
             FinalClockFaceGraphics.DrawImage(GlassBlurScratch, ScratchToScreenArea, GlassScratchArea, GraphicsUnit.Pixel);
+            FinalClockFaceGraphics.FillRectangle(TintBrush, FinalClockFaceArea);
 
             System.Drawing.Imaging.BitmapData FinalClockFaceData = FinalClockFace.LockBits(FinalClockFaceArea, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             Marshal.Copy(FinalClockFaceData.Scan0, AlphaWorkerArea, 0, AlphaWorkerArea.Length);
