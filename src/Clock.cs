@@ -184,7 +184,7 @@ namespace Clock
             PointF center;
             DateTime time;
 
-            PointF Secondhand, Centihand, Hourhand;
+            PointF Secondhand, Minutehand, Hourhand;
 
             center = new PointF(this.ClientSize.Width / 2f, this.ClientSize.Height / 2f);
             time = DateTime.Now;
@@ -192,14 +192,14 @@ namespace Clock
             // Minus cosine puts zero at twelve o'clock. The second hand jumps in whole seconds. At
             // 3:30 the hour hand is at 3.5/12 of a turn, which is 105 degrees.
             Secondhand = new PointF((float)Math.Sin(time.Second / 60.0F * Math.PI * 2), (float)-Math.Cos(time.Second / 60.0F * Math.PI * 2));
-            Centihand = new PointF((float)Math.Sin((time.Minute + time.Second / 60.0F) / 60.0F * Math.PI * 2), (float)-Math.Cos((time.Minute + time.Second / 60.0F) / 60.0F * Math.PI * 2));
+            Minutehand = new PointF((float)Math.Sin((time.Minute + time.Second / 60.0F) / 60.0F * Math.PI * 2), (float)-Math.Cos((time.Minute + time.Second / 60.0F) / 60.0F * Math.PI * 2));
             Hourhand = new PointF((float)Math.Sin((time.Hour + time.Minute / 60.0F) / 12.0F * Math.PI * 2), (float)-Math.Cos((time.Hour + time.Minute / 60.0F) / 12.0F * Math.PI * 2));
 
 
             // Scaling by center.X and center.Y separately keeps the hands inside an elliptical
             // face. Each hand runs from a short tail behind the centre to its tip.
             e.Graphics.DrawLine(Pens.White, center.X - 0.1F * center.X * Hourhand.X, center.Y - 0.1F * center.Y * Hourhand.Y, center.X + 0.5f * center.X * Hourhand.X, center.Y + 0.5f * center.Y * Hourhand.Y);
-            e.Graphics.DrawLine(Pens.White, center.X - 0.2F * center.X * Centihand.X, center.Y - 0.2F * center.Y * Centihand.Y, center.X + 0.8f * center.X * Centihand.X, center.Y + 0.8f * center.Y * Centihand.Y);
+            e.Graphics.DrawLine(Pens.White, center.X - 0.2F * center.X * Minutehand.X, center.Y - 0.2F * center.Y * Minutehand.Y, center.X + 0.8f * center.X * Minutehand.X, center.Y + 0.8f * center.Y * Minutehand.Y);
             e.Graphics.DrawLine(Pens.Red, center.X - 0.3F * center.X * Secondhand.X, center.Y - 0.3F * center.Y * Secondhand.Y, center.X + 0.9f * center.X * Secondhand.X, center.Y + 0.9f * center.Y * Secondhand.Y);
         }
 
