@@ -130,7 +130,7 @@ namespace Clock
                 // crops the extra margin.
                 ScratchToScreenArea = new RectangleF(-BlurFactor, -BlurFactor, ClientSize.Width + BlurFactor * 2, ClientSize.Height + BlurFactor * 2);
 
-                FinalClockFace = new Bitmap(ClientSize.Width, ClientSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                FinalClockFace = new Bitmap(ClientSize.Width, ClientSize.Height, PixelFormat.Format32bppArgb);
                 FinalClockFaceGraphics = Graphics.FromImage(FinalClockFace);
                 FinalClockFaceGraphics.PixelOffsetMode = PixelOffsetMode.Half;
 
@@ -146,7 +146,7 @@ namespace Clock
                     TempFaceGraphics.SmoothingMode = SmoothingMode.HighQuality;
                     using (Brush FaceBrush = new SolidBrush(Color.FromArgb(240, Color.Black)))
                         TempFaceGraphics.FillEllipse(FaceBrush, 2, 2, FinalClockFace.Width - 3, FinalClockFace.Height - 3);
-                    System.Drawing.Imaging.BitmapData TempFaceData = TempFace.LockBits(FinalClockFaceArea, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    BitmapData TempFaceData = TempFace.LockBits(FinalClockFaceArea, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                     // With 32bpp each row is exactly Width*4 bytes, so the pixels can be copied as
                     // one flat int array, one entry per pixel.
                     Marshal.Copy(TempFaceData.Scan0, FaceAlpha, 0, FaceAlpha.Length);
@@ -165,7 +165,7 @@ namespace Clock
             FinalClockFaceGraphics.DrawImage(GlassBlurScratch, ScratchToScreenArea, GlassScratchArea, GraphicsUnit.Pixel);
             FinalClockFaceGraphics.FillRectangle(TintBrush, FinalClockFaceArea);
 
-            System.Drawing.Imaging.BitmapData FinalClockFaceData = FinalClockFace.LockBits(FinalClockFaceArea, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            BitmapData FinalClockFaceData = FinalClockFace.LockBits(FinalClockFaceArea, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             Marshal.Copy(FinalClockFaceData.Scan0, AlphaWorkerArea, 0, AlphaWorkerArea.Length);
             for (int i = 0; i < AlphaWorkerArea.Length; i++)
                 AlphaWorkerArea[i] = (AlphaWorkerArea[i] & 0x00ffffff) | (FaceAlpha[i] & unchecked((int)0xff000000));
