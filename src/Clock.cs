@@ -218,7 +218,7 @@ namespace Clock
 
         private void Clock_MouseMove(object sender, MouseEventArgs e)
         {
-            if (OriginalMouseDown != null     &&     (e.Button & MouseButtons.Left) == MouseButtons.Left)
+            if (OriginalMouseDown != null && (e.Button & MouseButtons.Left) == MouseButtons.Left)
             {
                 Point NewLocation = this.Location;
                 // Moving by the offset from the press point keeps the grabbed spot under the
